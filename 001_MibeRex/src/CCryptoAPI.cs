@@ -1,0 +1,9 @@
+using AS;
+
+namespace MibeRex
+{
+    public class CCryptoAPI
+    { 
+    }
+        
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace EvviVio.MVVM.ViewModels
+{
+    public class SystemMenuItemVM:ViewModelBase
+    {
+        public int ID { get; set; }
+        public string StringTitle { get; set; }
+
+        public event EventHandler<ClickEventArgs> Event_MenuItem_Click;
+        public void MenuItemClicked()
+        {
+            if(Event_MenuItem_Click!=null)
+            {
+                ClickEventArgs e = new ClickEventArgs(this.ID);
+                Event_MenuItem_Click(null, e);
+            }
+        }
+        public class ClickEventArgs : EventArgs
+        {
+            private int id;
+
+            public ClickEventArgs(int itemID)
+            {
+                id = itemID;
+            }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+public class JsonRootObject
+{
+    public bool success;
+    public string account;
+    public string sid;
+    public bool isadministrators;
+    public int isAdminGroup;
+    public int auth_type;
+    public string vendor;
+    public string webman;
+    public string resource;
+    public string storage;
+    public int osbit;
+    public string chassis;
+    public bool canhotplug;
+    public bool cansuspend;
+    public bool haslaststate;
+    public bool haslcm;
+    public bool canwow;
+    public bool hashdmi;
+    public bool hasmyarchive;
+    public bool hasotbakup;
+    public bool hasotbackup;
+    public string model;
+    public string serial;
+    public string hostid;
+    public string version;
+    public string platform;
+    public int lanport;
+    public int sataport;
+    public int satabay;
+    public string hostname;
+    public bool isfromlocal;
+    public int islocal;
+    public bool ishibernating;
+    public bool hasssdcache;
+}
