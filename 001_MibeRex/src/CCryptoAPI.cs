@@ -1,4 +1,3 @@
-using AS;
 
 namespace MibeRex
 {

@@ -1,5 +1,6 @@
 using System;
-using AS;
+using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32.TaskScheduler;
 
 
@@ -24,5 +25,14 @@ namespace MibeRex
 
     public class CommFunction
     {
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+
+        public static String Get_Window_ClassName(IntPtr hWnd)
+        {
+            StringBuilder sbClassName = new StringBuilder(256);
+            GetClassName(hWnd, sbClassName, sbClassName.Capacity);
+            return sbClassName.ToString();
+        }
     }
 }

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -38,6 +42,55 @@ namespace MibeRex
 
         public int Init() { return init_socket(); }
         public int Clear() { return cleanup_socket(); }
+
+        public const int PRINTER_PORT = 6646;
+
+        /// <summary>
+        /// Asks the NAS at strAddress for its USB printers on the printer link (TCP 6646):
+        /// the request line "PRINTERS", then one line a printer, its fields tab separated
+        /// (section, name, manufacturer, model, bus id, status), until the NAS closes.
+        /// A NAS that can't be reached has no printer.
+        /// </summary>
+        public List<T_PRINTER_CS> Export_Printers(string strAddress)
+        {
+            List<T_PRINTER_CS> lsPrinter = new List<T_PRINTER_CS>();
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    if (false == client.ConnectAsync(strAddress, PRINTER_PORT).Wait(3000))
+                        return lsPrinter;
+                    client.ReceiveTimeout = 3000;
+                    NetworkStream stream = client.GetStream();
+                    byte[] request = Encoding.ASCII.GetBytes("PRINTERS\r\n");
+                    stream.Write(request, 0, request.Length);
+                    using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+                    {
+                        string strLine;
+                        while (null != (strLine = reader.ReadLine()))
+                        {
+                            string[] fields = strLine.Split('\t');
+                            if (fields.Length < 6)
+                                continue;
+                            lsPrinter.Add(new T_PRINTER_CS()
+                            {
+                                szSect = fields[0],
+                                szName = fields[1],
+                                szManufacture = fields[2],
+                                szModel = fields[3],
+                                szBusid = fields[4],
+                                szStatus = fields[5]
+                            });
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(String.Format("[PrinterMan] Export printers from {0} failed: {1}", strAddress, ex.Message));
+            }
+            return lsPrinter;
+        }
 
 
         /// <summary> 
