@@ -10,7 +10,7 @@ namespace NasStandIn
         public string sect, name, manufacturer, model, busid, status;
     }
 
-    public class NasConfig
+    public partial class NasConfig
     {
         public string name, model, version, serial, host_id;
         public List<string> macs = new List<string>();

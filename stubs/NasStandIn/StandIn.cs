@@ -29,6 +29,7 @@ namespace NasStandIn
             Config = config;
             _cgi["/portal/apis/login.cgi?act=login"] = Login;
             _cgi["/portal/apis/login.cgi?act=logout"] = form => _sessions.TryRemove(form["sid"] ?? "", out _) ? Success() : Error(5000);
+            Add_Adm_Cgi();
         }
 
         public void Start()
@@ -39,12 +40,14 @@ namespace NasStandIn
             _printerLink = new TcpListener(IPAddress.Loopback, Config.printer_port);
             _printerLink.Start();
             Task.Run(ServePrinters);
+            Start_Discovery();
         }
 
         public void Dispose()
         {
             try { _http.Close(); } catch (ObjectDisposedException) { }
             _printerLink?.Stop();
+            _discovery?.Close();
         }
 
         private static object Success(object data = null)
@@ -89,6 +92,8 @@ namespace NasStandIn
                 Uri url = context.Request.Url;
                 string act = HttpUtility.ParseQueryString(url.Query)["act"];
                 string key = url.AbsolutePath + (act == null ? "" : "?act=" + act);
+                string tab = HttpUtility.ParseQueryString(url.Query)["tab"];
+                if (tab != null) key += "&tab=" + tab;
                 if (!_cgi.TryGetValue(key, out var handler))
                 {
                     context.Response.StatusCode = 404;

@@ -1,4 +1,5 @@
 using BaseCGI;
+using UpdateStatus = ControlCenter.Cgi.UpdateStatus_Old;
 using System;
 using System.IO;
 using System.Linq;
@@ -62,7 +63,7 @@ namespace ControlCenter.Cgi
             string strParameter = string.Format("sid={0}", this.SID);
             CGIResult returnResult = base.Send_Request(WebSite, strCGIName, strParameter);
 
-            if (returnResult.ErrorCode == CGIErrorCode.CGI_OK)
+            if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
                 ledMode = (returnResult.JsonData["led_mode"] == "night") ? true : false;
             }
@@ -110,7 +111,7 @@ namespace ControlCenter.Cgi
             string strParameter = string.Format("sid={0}", this.SID);
             CGIResult returnResult = base.Send_Request(WebSite, strCGIName, strParameter);
 
-            if (returnResult.ErrorCode == CGIErrorCode.CGI_OK)
+            if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
                 percentProgress = Convert.ToInt32(returnResult.JsonData["progress"]);
                 statusType = (UpdateStatus)Convert.ToInt32(returnResult.JsonData["status"]);
@@ -133,7 +134,7 @@ namespace ControlCenter.Cgi
             string strParameter = string.Format("sid={0}", this.SID);
             CGIResult returnResult = base.Send_Request(WebSite, strCGIName, strParameter);
 
-            if (returnResult.ErrorCode == CGIErrorCode.CGI_OK)
+            if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
                 statusType = (UpdateStatus)Convert.ToInt32(returnResult.JsonData["status"]);
                 if (UpdateStatus.New_Firmware_Is_Valid == statusType)
@@ -189,7 +190,7 @@ namespace ControlCenter.Cgi
             string strParameter = string.Format("sid={0}&name={1}", this.SID, servicName);
             CGIResult returnResult = base.Send_Request(WebSite, strCGIName, strParameter);
 
-            if (returnResult.ErrorCode == CGIErrorCode.CGI_OK)
+            if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
                 if (returnResult.JsonData["total"] != 0)
                 {
@@ -217,7 +218,7 @@ namespace ControlCenter.Cgi
             string strParameter = string.Format("sid={0}", this.SID);
             CGIResult returnResult = base.Send_Request(WebSite, strCGIName, strParameter);
 
-            if (returnResult.ErrorCode == CGIErrorCode.CGI_OK)
+            if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
                 if (returnResult.JsonData["https_enable"] == 1)
                 {
@@ -251,7 +252,7 @@ namespace ControlCenter.Cgi
                 path = strPath;
                 return 0;
             }
-            return (long)CGIErrorCode.CGI_AUTHEN_FAILED;
+            return (long)CGIErrorCode.AUTHENTICATION_FAIL;
         }
         #endregion
 
@@ -270,7 +271,7 @@ namespace ControlCenter.Cgi
                 ///++ force undefined return value to unreachable
                 return (long)returnResult.ErrorCode;
             }
-            else if ((long)CGIErrorCode.AUTH_FAILED == (long)returnResult.ErrorCode)
+            else if ((long)CGIErrorCode.AUTHENTICATION_FAIL == (long)returnResult.ErrorCode)
             {
                 bBlocked = true;
             }

@@ -1,6 +1,7 @@
 /*
  * Keeps wake-on-LAN records for devices in the current user's registry, one subkey per host ID,
- * and broadcasts wake packets to their MAC addresses. Enumerate and Load read subkeys back through
+ * and sends wake packets to their MAC addresses, to the broadcast address unless the WOL_Address value
+ * under HKCU\Software\DALTANIA\Control Center names another (127.0.0.1 for runs and tests). Enumerate and Load read subkeys back through
  * _Get_WOL_Object, Save writes a record and Remove deletes it; each method opens and closes its
  * own keys, so nothing stays open between calls. Wake_Up passes each stored MAC to WakeFunction,
  * which sends the packet from every local IPv4 address.
@@ -29,6 +30,8 @@ namespace ControlCenter.Kernel
         private const string WOL_REG_VALUE_SERIAL_NUMBER = @"Serial Number";
         private const string WOL_REG_VALUE_MAC_ADDRESS = @"Mac Address {0}";
         private const int WOL_REG_VALUE_MAC_ADDRESS_COUNT = 8;
+        private const string WOL_REG_VALUE_WAKE_ADDRESS = @"WOL_Address";
+        private const int WOL_WAKE_PORT = 12287;
 
         public string HostID { get; set; }
         public string ServerName { get; set; }
@@ -249,7 +252,7 @@ namespace ControlCenter.Kernel
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAdd, 0);
                     UdpClient client = new UdpClient(ipEndPoint);
 
-                    client.Connect(new IPAddress(UInt32.MaxValue), 12287);
+                    client.Connect(Common.Define.Get_Address_Setting(WOL_REG_VALUE_WAKE_ADDRESS), WOL_WAKE_PORT);
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 
                     client.Send(data, 1024);   // 送出封包

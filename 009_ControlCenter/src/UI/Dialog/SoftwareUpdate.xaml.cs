@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Utility;
 using ControlCenter.Cgi;
+using UpdateStatus = ControlCenter.Cgi.UpdateStatus_Old;
 using EvviVio.MVVM.ViewModels;
 using EvviVio.Controls;
 

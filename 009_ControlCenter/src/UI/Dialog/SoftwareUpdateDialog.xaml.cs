@@ -20,7 +20,7 @@ namespace ControlCenter.UI.Dialog
         public SoftwareUpdate_Old(CgiCtrl cgi)
         {
             InitializeComponent();
-            this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_checking");
+            this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_checking");
 
             this.ViewModelButtons.Set_Button_Title(EvviVio.MVVM.ViewModels.ButtonOptions.OK, "str_ok");
             this.ViewModelButtons.Set_Button_Title(EvviVio.MVVM.ViewModels.ButtonOptions.Cancel, "str_close");
@@ -30,12 +30,12 @@ namespace ControlCenter.UI.Dialog
             this.PGB_Update.Value = 0.0f;
 
             _cgi = cgi;
-            _cgi.Check_LiveUpdate_Old(ref statusType, ref newVer);
+            _cgi.Check_LiveUpdate(ref statusType, ref newVer);
             if (UpdateStatus_Old.New_Firmware_Is_Valid == statusType)
             {
                 int percentage = 0;
                 UpdateStatus_Old status = UpdateStatus_Old.Null;
-                _cgi.Get_Update_Progress_Old(ref percentage, ref status);
+                _cgi.Get_Update_Progress(ref percentage, ref status);
                 if (UpdateStatus_Old.Null != status)
                 {
                     statusType = status;
@@ -74,8 +74,8 @@ namespace ControlCenter.UI.Dialog
 
         private void NewVersionValid()
         {
-            this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_new_ver");
-            this.TXT_UpdateVer.Text = String.Format("{0}:{1}", LanguageControl.GetString("str_about_version"), newVer);
+            this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_new_ver");
+            this.TXT_UpdateVer.Text = String.Format("{0}:{1}", LanguageControl.Get_String("str_about_version"), newVer);
             this.ViewModelButtons.ButtonDisableOptions &= ~EvviVio.MVVM.ViewModels.ButtonOptions.OK;
         }
 
@@ -85,11 +85,11 @@ namespace ControlCenter.UI.Dialog
 
             if (statusType == UpdateStatus_Old.Downloading)
             {
-                this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_downloading");
+                this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_downloading");
             }
             else if (statusType == UpdateStatus_Old.Updating)
             {
-                this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_updating");
+                this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_updating");
             }
 
             _bw.WorkerSupportsCancellation = true;
@@ -117,7 +117,7 @@ namespace ControlCenter.UI.Dialog
                     return;
                 }
                 System.Threading.Thread.Sleep(1000);
-                long ret = _cgi.Get_Update_Progress_Old(ref percentage, ref status);
+                long ret = _cgi.Get_Update_Progress(ref percentage, ref status);
                 if (0 == ret)
                 {
                     bw.ReportProgress(percentage, status);
@@ -134,11 +134,11 @@ namespace ControlCenter.UI.Dialog
             UpdateStatus_Old status = (UpdateStatus_Old)e.UserState;
             if (status == UpdateStatus_Old.Downloading)
             {
-                this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_downloading");
+                this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_downloading");
             }
             else if (status == UpdateStatus_Old.Updating)
             {
-                this.TXT_UpdateStatus.Text = LanguageControl.GetString("str_upgrade_updating");
+                this.TXT_UpdateStatus.Text = LanguageControl.Get_String("str_upgrade_updating");
             }
             if (100 == e.ProgressPercentage)
             {
@@ -158,7 +158,7 @@ namespace ControlCenter.UI.Dialog
 
             Thread _updateThread = new Thread(() =>
             {
-                _cgi.Do_LiveUpdate_Old();
+                _cgi.Do_LiveUpdate();
             });
             _updateThread.Start();
 
