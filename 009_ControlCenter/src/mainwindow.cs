@@ -226,7 +226,7 @@ namespace ControlCenter
             if (Occupied_printer_list.Count > 0)
             {
                 ButtonResult result = new ReleasePrinterOnClosing(Occupied_printer_list) { Owner = this }.ShowBaseDialog();
-                if (result == ButtonResult.Cancel || result == ButtonResult.Abort)
+                if (result == ButtonResult.Cancel)
                 {
                     e.Cancel = true;
                     return;
@@ -329,6 +329,14 @@ namespace ControlCenter
             _dlgWait = new ControlCenter.UI.Dialog.WaitingDialog();
             _dlgWait.Owner = this;
             _dlgWait.ShowDialog();
+        }
+
+        void On_Btn_Menu_Click(object sender, RoutedEventArgs e)
+        {
+            Button btn = (Button)sender;
+            btn.ContextMenu.PlacementTarget = btn;
+            btn.ContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+            btn.ContextMenu.IsOpen = true;
         }
 
         void On_Server_Found(object sender, ScanEventArgs e)

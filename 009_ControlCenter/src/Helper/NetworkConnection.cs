@@ -4,6 +4,7 @@
  * drive letter. They return the Windows error code (0 when connected); under Mono they fail at the call.
  */
 using System.Runtime.InteropServices;
+using ControlCenter.Wizard.NetDrive;
 
 namespace ControlCenter.Helper
 {
@@ -29,12 +30,12 @@ namespace ControlCenter.Helper
         private static extern int WNetAddConnection2(NETRESOURCE netResource, string password, string username, int flags);
 
         /// <summary>
-        /// Connects strRemoteName (\\server\folder) as strLocalName ("Z:", or null for no drive letter),
+        /// Connects conn.remoteName (\\server\folder) as conn.localName ("Z:", or null for no drive letter),
         /// remembered at the next logon.
         /// </summary>
-        public static int Connect(string strRemoteName, string strLocalName, string strUser, string strPassword)
+        public static int Connect(ConnectionData conn, string strUser, string strPassword)
         {
-            NETRESOURCE resource = new NETRESOURCE() { lpRemoteName = strRemoteName, lpLocalName = strLocalName };
+            NETRESOURCE resource = new NETRESOURCE() { lpRemoteName = conn.remoteName, lpLocalName = conn.localName };
             return WNetAddConnection2(resource, strPassword, strUser, CONNECT_UPDATE_PROFILE);
         }
     }

@@ -3,8 +3,10 @@
  * It then logs in on a BackgroundWorker while a modal WaitingDialog holds the OK handler. The
  * credentials are copied into fields first because the worker thread cannot read WPF controls.
  * Success is judged afterwards from the shared _cgi flags, and both IsLogin and IsAdmin must be
- * true.
+ * true. Where the NAS asks for a two-step code (NEED_VERIFY_CODE), Dlg_Ask_TwoStepCode asks for it
+ * and the login runs again with the code; a refused code asks again, showing the dialog's error.
  */
+using BaseCGI;
 using ControlCenter.Cgi;
 using System.ComponentModel;
 using System.Windows;
@@ -18,6 +20,8 @@ namespace ControlCenter.UI.Dialog
     {
         private string _username;
         private string _password;
+        private string _code;
+        private CGIResult _result;
 
         private string _strHost;
 
@@ -51,7 +55,35 @@ namespace ControlCenter.UI.Dialog
 
             this._username = TxtBox_User.Text;
             this._password = PwdBox_Pwd.Password;
+            this._code = null;
 
+            _Login_With_Wait();
+            while (CGIErrorCode.NEED_VERIFY_CODE == _result.ErrorCode ||
+                   (null != _code && CGIErrorCode.AUTHENTICATION_FAIL == _result.ErrorCode))
+            {
+                Dlg_Ask_TwoStepCode dlgCode = new Dlg_Ask_TwoStepCode(null != _code) { Owner = this };
+                if (ButtonResult.OK != dlgCode.ShowBaseDialog())
+                    break;
+                this._code = dlgCode.TwoStepCode;
+                _Login_With_Wait();
+            }
+
+            //mouse back to default
+            Cursor = Cursors.Arrow;
+
+            // This is reached only after AfterWork has closed the wait dialog, so Login has
+            // already returned.
+            if (_cgi.IsLogin && _cgi.IsAdmin)
+                return true;
+            else
+            {
+                Txt_Login_Erorr.Visibility = Visibility.Visible;
+                return false;
+            }
+        }
+
+        private void _Login_With_Wait()
+        {
             BackgroundWorker worker = new BackgroundWorker();
 
             worker.WorkerSupportsCancellation = true;
@@ -70,16 +102,6 @@ namespace ControlCenter.UI.Dialog
             _dlgWait.Owner = this;
 
             _dlgWait.ShowDialog();
-
-            // This is reached only after AfterWork has closed the wait dialog, so Login has
-            // already returned.
-            if (_cgi.IsLogin && _cgi.IsAdmin)
-                return true;
-            else
-            {
-                Txt_Login_Erorr.Visibility = Visibility.Visible;
-                return false;
-            }
         }
 
         private void On_TXTBox_UserName_TextChanged(object sender, TextChangedEventArgs e)
@@ -109,9 +131,6 @@ namespace ControlCenter.UI.Dialog
         private void AfterWork(object sender, RunWorkerCompletedEventArgs e)
         {
             _dlgWait.Close();
-
-            //mouse back to default
-            Cursor = Cursors.Arrow;
         }
 
         private void DoWork(object sender, DoWorkEventArgs e)
@@ -124,8 +143,8 @@ namespace ControlCenter.UI.Dialog
             }
 
             // Runs on the worker thread; the outcome is not passed back through e.Result but read
-            // from the _cgi flags once the wait dialog closes.
-            _cgi.Login(_strHost, _username, _password);
+            // from _result and the _cgi flags once the wait dialog closes.
+            _result = _cgi.Login(_strHost, _username, _password, _code);
         }
     }
 }

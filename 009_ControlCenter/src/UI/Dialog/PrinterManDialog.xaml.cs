@@ -41,7 +41,7 @@ namespace ControlCenter.UI.Dialog
             
             LV_Printer.ItemsSource = this._nasVM.PrinterList;
 
-            this.ViewModelButtons.Build_Button_List( ButtonOptions.OK_Cancel );
+            this.ViewModelButtons.Build_Button_List( ButtonOptions.OKCancel );
             this.ViewModelButtons.Set_Button_Title( ButtonOptions.OK, "str_connect" );
             this.ViewModelButtons.Set_Button_Title( ButtonOptions.Cancel, "str_close" );
             this.ViewModelButtons.ButtonDisableOptions |= ButtonOptions.OK;

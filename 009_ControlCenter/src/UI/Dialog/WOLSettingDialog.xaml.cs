@@ -16,7 +16,7 @@ namespace ControlCenter.UI.Dialog
             InitializeComponent();
 
             ViewModelButtons.Set_Button_Title(EvviVio.MVVM.ViewModels.ButtonOptions.OK, "str_ok");
-            ViewModelButtons.Set_Button_Title(EvviVio.MVVM.ViewModels.ButtonOptions.Close, "str_close");
+            ViewModelButtons.Set_Button_Title(EvviVio.MVVM.ViewModels.ButtonOptions.Cancel, "str_close");
 
             LV_MacAddrs.ItemsSource = macAddrs;
         }
