@@ -16,6 +16,11 @@ namespace VSS_Service
         public static void CreateAndSaveKey()
         {
             Directory.CreateDirectory(KeyDir);
+
+            byte[] key = new byte[32];
+            using (var rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(key);
+            File.WriteAllBytes(KeyPath, ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine));
         }
 
         public static byte[] ReadKey()

@@ -1,0 +1,18 @@
+using System.ServiceProcess;
+
+namespace VSS_Service
+{
+    public enum StreamType
+    {
+        Local,
+        FTP
+    }
+
+    static class Program
+    {
+        static void Main()
+        {
+            ServiceBase.Run(new ServiceBase[] { new Service1() });
+        }
+    }
+}
