@@ -70,13 +70,13 @@ namespace DralaVia.Dialogs
             InitializeComponent();
 
             // 建立ViewModel對話框按鈕內容
-            ViewModelButtons.Build_Button_List(options);
+            ViewModelButtons.Build_Button_List((ButtonOptions)options);
 
             // 設定各按鈕名稱
-            ViewModelButtons.Set_Button_Title(ButtonOptions.Enum_OK, "str_ok");
-            ViewModelButtons.Set_Button_Title(ButtonOptions.Enum_Yes, "str_yes");
-            ViewModelButtons.Set_Button_Title(ButtonOptions.Enum_No, "str_no");
-            ViewModelButtons.Set_Button_Title(ButtonOptions.Enum_Cancel, "str_cancel");
+            ViewModelButtons.Set_Button_Title(ButtonOptions.OK, "str_ok");
+            ViewModelButtons.Set_Button_Title(ButtonOptions.Yes, "str_yes");
+            ViewModelButtons.Set_Button_Title(ButtonOptions.No, "str_no");
+            ViewModelButtons.Set_Button_Title(ButtonOptions.Cancel, "str_cancel");
         }
 
 
@@ -85,7 +85,7 @@ namespace DralaVia.Dialogs
         /// </summary>
         public static MessageDialogResult Show(Window parent, string message, string caption = null, int width = 400, int height = 250)
         {
-            return _Show(parent, options: MessageDialogButton.OKCancel, message: message, caption: caption, ImageIcon: null, width: width, height: height);
+            return _Show(parent, options: MessageDialogButton.YesNo, message: message, caption: caption, ImageIcon: null, width: width, height: height);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace DralaVia.Dialogs
                     dlg.Icon_Msg.Margin = new Thickness(40, 0, 0, 0);
                 }
 
-                ret = dlg.ShowBaseDialog();
+                ret = (MessageDialogResult)dlg.ShowBaseDialog();
             });
 
             return ret;
