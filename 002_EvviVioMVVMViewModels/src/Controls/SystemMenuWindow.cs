@@ -54,7 +54,7 @@ namespace EvviVio.Controls
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == WM_INITMENU && wParam == _hSysMenu)
+            if (msg == WM_INITMENU)
             {
                 for (int i = 0; i < SystemMenuItems.Count; i++)
                 {
