@@ -33,7 +33,7 @@ namespace LiveUpdate
             }
             else
             {
-                this.TXT_Desc.Text = LanguageControl.GetString("str_error");
+                this.TXT_Desc.Text = LanguageControl.Get_String("str_error");
                 this.TXT_Download_Erorr.Visibility = Visibility.Visible;
             }
         }

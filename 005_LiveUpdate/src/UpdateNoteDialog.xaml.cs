@@ -15,11 +15,11 @@ namespace LiveUpdate
         {
             InitializeComponent();
 
-            ViewModelButtons.Build_Button_List(ButtonOptions.Ok | ButtonOptions.Cancel);
-            ViewModelButtons.Set_Button_Title(ButtonOptions.Ok, "str_download_now");
+            ViewModelButtons.Build_Button_List(ButtonOptions.OK | ButtonOptions.Cancel);
+            ViewModelButtons.Set_Button_Title(ButtonOptions.OK, "str_download_now");
             ViewModelButtons.Set_Button_Title(ButtonOptions.Cancel, "str_later");
 
-            string Descript = string.Format(LanguageControl.GetString("str_new_update_desc"), Name, Ver);
+            string Descript = string.Format(LanguageControl.Get_String("str_new_update_desc"), Name, Ver);
             TXT_Desc.Text = Descript;
             TXTBox_Note.Text = Note;
         }
