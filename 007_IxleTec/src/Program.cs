@@ -407,9 +407,13 @@ namespace IxleTec
             if(spWebsocket == null || spWebsocket.ReadyState != WebSocketState.Open)
             {
                 spWebsocket = new WebSocket(url);
+                // A ws:// socket has no SslConfiguration (its getter throws).
+                if (spWebsocket.IsSecure)
+                {
                 spWebsocket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13;
                 // Accepts the signaling server's certificate only when there are no policy errors.
                 spWebsocket.SslConfiguration.ServerCertificateValidationCallback = ((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
+                }
 
                 spWebsocket.OnOpen += (sender, e) =>
                 {
@@ -620,7 +624,7 @@ namespace IxleTec
                 {
                     bConnectFail = true;
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
 
             // Waits with no timeout until a candidate arrives or the connect fails.
             while (!bWS_Opened && !bConnectFail)
@@ -685,13 +689,13 @@ namespace IxleTec
             Task.Factory.StartNew(() =>
             {
                 CmdQueueHandler();
-            });
+            }, TaskCreationOptions.LongRunning);
 
             // Handle command from input
             Task.Factory.StartNew(() =>
             {
                 CmdInputHandler();
-            });
+            }, TaskCreationOptions.LongRunning);
 
             // Wait for shutdown or disconnect
             do

@@ -70,7 +70,7 @@ namespace IxleTec
                     }
                 }
                 while (true);
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         public void Close()

@@ -16,6 +16,7 @@ namespace NasStandIn
         public List<string> macs = new List<string>();
         public int http_port = 8000;
         public int printer_port = 6646;
+        public int signaling_port = 8010;
         public string account, password;
         public bool is_admin = true;
         public List<PrinterConfig> printers = new List<PrinterConfig>();

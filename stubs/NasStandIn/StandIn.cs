@@ -39,12 +39,14 @@ namespace NasStandIn
             _printerLink = new TcpListener(IPAddress.Loopback, Config.printer_port);
             _printerLink.Start();
             Task.Run(ServePrinters);
+            StartSignaling();
         }
 
         public void Dispose()
         {
             try { _http.Close(); } catch (ObjectDisposedException) { }
             _printerLink?.Stop();
+            StopSignaling();
         }
 
         private static object Success(object data = null)
