@@ -175,12 +175,13 @@ namespace IxleTec
                                         continue;
                                     }
                                     // A zero-byte read means the local client closed. -1 marks
-                                    // this direction closed, and an empty packet tells the peer.
-                                    // The session is removed only once both directions are -1.
+                                    // this direction closed, the socket is closed, and an empty packet
+                                    // tells the peer. The session is removed only once both directions are -1.
                                     lock (newSession.sessionLock)
                                     {
                                         if (newSession.recvBuffSize != -1)
                                         {
+                                            newSession.frontEndSocket.Close();
                                             newSession.recvBuffSize = -1;
                                             newSession.SendPacket(null, 0, 0);
                                             if (newSession.sendBuffSize == -1)
