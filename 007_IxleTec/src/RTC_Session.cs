@@ -31,13 +31,6 @@ namespace IxleTec
 
             this.frontEndStream = this.frontEndSocket.GetStream();
             this.frontEndBuffStream = new System.IO.BufferedStream(this.frontEndStream, 8388608 / 16);
-
-            // The first packet announces the session with the starting window of 8 MB (8388608),
-            // because recvBuffSize has not been reset yet.
-            lock (sessionLock)
-            { 
-                this.SendPacket(null, 0, 0);
-            }
         }
 
         public void SetLocalClosed()

@@ -118,6 +118,13 @@ namespace IxleTec
                         {
                             continue;
                         }
+                        // The first packet announces the session with the starting window of 8 MB (8388608),
+                        // because recvBuffSize has not been reset yet. It goes once the session is in the
+                        // dictionary, so that the peer's first answer (its credit) is not dropped.
+                        lock (newSession.sessionLock)
+                        {
+                            newSession.SendPacket(null, 0, 0);
+                        }
                         Task.Factory.StartNew(delegate
                         {
                             Class_LogMessage logMessage = LogMessage;
