@@ -51,7 +51,7 @@ namespace WebRtc.NET
         public void CreateDataChannel(string label)
         {
             _label = label;
-            _channel = _link.Open(this);
+            _channel = _link.Open();
         }
 
         // The offer describes this end of the link: its address once the link is up, else 127.0.0.1
@@ -115,7 +115,7 @@ namespace WebRtc.NET
 
             public void Join(ManagedConductor mc) { lock (_members) if (!_members.Contains(mc)) _members.Add(mc); }
 
-            public ushort Open(ManagedConductor mc) { lock (_members) return _nextChannel++; }
+            public ushort Open() { lock (_members) return _nextChannel++; }
 
             // candidate: "candidate:<foundation> <component> <protocol> <priority> <address> <port> typ ..."
             public void Connect(string candidate)
