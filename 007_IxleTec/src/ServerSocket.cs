@@ -70,7 +70,7 @@ namespace IxleTec
                     }
                 }
                 while (true);
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         public void Close()
@@ -117,6 +117,13 @@ namespace IxleTec
                         if (!rtc.dictSessions.TryAdd(newSid, newSession))
                         {
                             continue;
+                        }
+                        // The first packet announces the session with the starting window of 8 MB (8388608),
+                        // because recvBuffSize has not been reset yet. It goes once the session is in the
+                        // dictionary, so that the peer's first answer (its credit) is not dropped.
+                        lock (newSession.sessionLock)
+                        {
+                            newSession.SendPacket(null, 0, 0);
                         }
                         Task.Factory.StartNew(delegate
                         {
@@ -175,12 +182,13 @@ namespace IxleTec
                                         continue;
                                     }
                                     // A zero-byte read means the local client closed. -1 marks
-                                    // this direction closed, and an empty packet tells the peer.
-                                    // The session is removed only once both directions are -1.
+                                    // this direction closed, the socket is closed, and an empty packet
+                                    // tells the peer. The session is removed only once both directions are -1.
                                     lock (newSession.sessionLock)
                                     {
                                         if (newSession.recvBuffSize != -1)
                                         {
+                                            newSession.frontEndSocket.Close();
                                             newSession.recvBuffSize = -1;
                                             newSession.SendPacket(null, 0, 0);
                                             if (newSession.sendBuffSize == -1)

@@ -41,6 +41,7 @@ namespace NasStandIn
             _printerLink.Start();
             Task.Run(ServePrinters);
             Start_Discovery();
+            StartSignaling();
         }
 
         public void Dispose()
@@ -48,6 +49,7 @@ namespace NasStandIn
             try { _http.Close(); } catch (ObjectDisposedException) { }
             _printerLink?.Stop();
             _discovery?.Close();
+            StopSignaling();
         }
 
         private static object Success(object data = null)
