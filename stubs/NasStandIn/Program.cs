@@ -15,8 +15,8 @@ namespace NasStandIn
             using (StandIn nas = new StandIn(NasConfig.Load(path)))
             {
                 nas.Start();
-                Console.WriteLine("NAS stand-in '{0}' on http://127.0.0.1:{1}, printers on port {2}; Ctrl+C ends it.",
-                    nas.Config.name, nas.Config.http_port, nas.Config.printer_port);
+                Console.WriteLine("NAS stand-in '{0}' on http://127.0.0.1:{1}, printers on port {2}, discovery on UDP {3}, signaling on ws://127.0.0.1:{4}/signaling; Ctrl+C ends it.",
+                    nas.Config.name, nas.Config.http_port, nas.Config.printer_port, nas.Config.discovery_port, nas.Config.signaling_port);
                 ManualResetEvent end = new ManualResetEvent(false);
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; end.Set(); };
                 end.WaitOne();
