@@ -110,7 +110,7 @@ namespace BackEnd.Tests
         public void Session_registers_tunnels_both_ways_maps_a_port_and_shuts_down()
         {
             var config = NasConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nas.json"));
-            config.http_port = FreePort(); config.printer_port = FreePort(); config.signaling_port = FreePort();
+            config.http_port = FreePort(); config.printer_port = FreePort(); config.signaling_port = FreePort(); config.discovery_port = FreePort();
             int received = 0;
             var main = EchoServer(n => Interlocked.Add(ref received, n));
             var register = EchoServer(n => { });
