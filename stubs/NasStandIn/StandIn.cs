@@ -21,6 +21,7 @@ namespace NasStandIn
         private readonly HttpListener _http = new HttpListener();
         private TcpListener _printerLink;
         private readonly ConcurrentDictionary<string, bool> _sessions = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, bool> _attached = new ConcurrentDictionary<string, bool>();   // bus ids held by a usbip link
         // key: the CGI path with its act, as "/portal/apis/login.cgi?act=login"; value: the answer to the form data
         private readonly Dictionary<string, Func<NameValueCollection, object>> _cgi = new Dictionary<string, Func<NameValueCollection, object>>();
 
@@ -116,6 +117,7 @@ namespace NasStandIn
         }
 
         // The printer link: a "PRINTERS" line is answered with one line a printer, its fields tab separated.
+        // An "ATTACH <busid>" line (the usbip stand-in) holds that printer, shown as in use, until the link closes.
         private async Task ServePrinters()
         {
             while (true)
@@ -130,10 +132,16 @@ namespace NasStandIn
                     using (var reader = new StreamReader(stream, Encoding.ASCII))
                     using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
                     {
-                        if (reader.ReadLine() != "PRINTERS")
+                        string line = reader.ReadLine() ?? "";
+                        if (line.StartsWith("ATTACH ") && _attached.TryAdd(line.Substring(7), true))
+                        {
+                            try { while (reader.ReadLine() != null) { } } catch (IOException) { }
+                            _attached.TryRemove(line.Substring(7), out _);
+                        }
+                        if (line != "PRINTERS")
                             return;
                         foreach (PrinterConfig p in Config.printers)
-                            writer.Write(string.Join("\t", p.sect, p.name, p.manufacturer, p.model, p.busid, p.status) + "\n");
+                            writer.Write(string.Join("\t", p.sect, p.name, p.manufacturer, p.model, p.busid, _attached.ContainsKey(p.busid) ? "In use" : p.status) + "\n");
                     }
                 });
             }

@@ -1,13 +1,12 @@
 /*
- * The languages a program offers (en-US, ja-JP) and the one it shows. LoadLanguage puts the entry
- * assembly's Language/<name>.xaml dictionary into the application's resources, in place of the
+ * The languages a program offers (en-US, ja-JP) and the one it shows. LoadLanguage puts the program's
+ * own Language/<name>.xaml dictionary into the application's resources, in place of the
  * previous language's, and stores the name in the registry (HKCU\<path>, value "Language"), where
  * the next start reads it.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using System.Windows;
 using Microsoft.Win32;
 
@@ -75,7 +74,7 @@ namespace Utility
             Languagedata lang = Find(strName) ?? languages[0];
             ResourceDictionary dic = new ResourceDictionary
             {
-                Source = new Uri(string.Format("pack://application:,,,/{0};component/Language/{1}.xaml", Assembly.GetEntryAssembly().GetName().Name, lang.name))
+                Source = new Uri(string.Format("pack://application:,,,/Language/{0}.xaml", lang.name))
             };
 
             ICollection<ResourceDictionary> merged = Application.Current.Resources.MergedDictionaries;

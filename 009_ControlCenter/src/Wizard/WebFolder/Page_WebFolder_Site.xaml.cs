@@ -19,6 +19,7 @@ namespace ControlCenter.Wizard.WebFolder
         public Page_WebFolder_Site(string address)
         {
             InitializeComponent();
+            TxtBox_Port.Text = "443";
 
             _strAddress = address;
             IsLastPage = true;
