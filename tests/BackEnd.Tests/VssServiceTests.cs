@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using VSS_Service;
 using Xunit;
 
@@ -32,6 +35,23 @@ namespace BackEnd.Tests
             }
             else
                 Assert.Throws<ArgumentException>(() => AesEncrypt.Decrypt("pass", Convert.ToBase64String(new byte[63])));
+        }
+
+        [Fact]
+        public async Task Copy_request_that_makes_no_shadow_copy_is_not_logged_as_copied()
+        {
+            Type controller = typeof(ABP_VSS_Service.NamePipe.NamePipeController);
+            string log = Path.GetTempFileName(), source = Path.GetTempFileName();
+            controller.GetField("_logPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, log);
+            string data = Newtonsoft.Json.JsonConvert.SerializeObject(new { SourcePath = source, DestinationPath = source + ".copy" });
+            string request = Newtonsoft.Json.JsonConvert.SerializeObject(new { Command = "DALTANIA_VSS_COPY_REQUEST", DataJson = data });
+
+            // a path with no drive letter (as here) gets no shadow copy
+            await (Task)controller.GetMethod("ProcessClientMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { request });
+
+            string text = File.ReadAllText(log);
+            Assert.Contains("Failed to create shadow copy.", text);
+            Assert.DoesNotContain("Successfully copied", text);
         }
 
         [Fact]

@@ -74,6 +74,40 @@ namespace ABP_VSS_Service.NamePipe
             uint dwCreationDisposition,
             uint dwFlagsAndAttributes,
             IntPtr hTemplateFile);
+
+        // 驗證檔案的 Authenticode 簽章 (WINTRUST_ACTION_GENERIC_VERIFY_V2)
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_CHOICE_FILE = 1;
         #endregion
 
         #region Server 狀態數據處理
@@ -144,7 +178,7 @@ namespace ABP_VSS_Service.NamePipe
                                 rawJson = await reader.ReadLineAsync();
                                 if (string.IsNullOrEmpty(rawJson))
                                     break;
-                                ProcessClientMessage(rawJson);
+                                await ProcessClientMessage(rawJson);
                             }
                         }
                     }
@@ -193,10 +227,17 @@ namespace ABP_VSS_Service.NamePipe
                 }
                 Log("[Verifying] 獲取 Client executable path: " + executablePath);
 
+                // 驗證檔案本身的簽章 (檔案被修改則不合法)
+                if (!VerifyFileSignature(executablePath))
+                {
+                    Log($"[Verifying] 檔案簽章不合法");
+                    return false;
+                }
+
                 // 建立 X509Certificate2 物件
                 X509Certificate2 cert = new X509Certificate2(executablePath);
 
-                // 驗證簽章是否有效
+                // 驗證憑證鏈是否有效
                 if (!cert.Verify())
                 {
                     return false;
@@ -225,6 +266,23 @@ namespace ABP_VSS_Service.NamePipe
                 return false;
             }
             return true;
+        }
+
+        private static bool VerifyFileSignature(string filePath)
+        {
+            WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = filePath };
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                WINTRUST_DATA data = new WINTRUST_DATA { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = WTD_UI_NONE, dwUnionChoice = WTD_CHOICE_FILE, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         private static string CalculateSHA256(string filePath)
@@ -261,12 +319,12 @@ namespace ABP_VSS_Service.NamePipe
         #endregion
         #region 管道模型控制
         // 收到 Client 訊息後的處理方法
-        private static void ProcessClientMessage(string rawJson)
+        private static async Task ProcessClientMessage(string rawJson)
         {
             var pipeMsg = JsonConvert.DeserializeObject<PipeMessage>(rawJson);
             if (pipeMsg.Command == IPC_COMMAND_VSS_COPY)
             {
-                VSS_Copy(pipeMsg);
+                await VSS_Copy(pipeMsg);
             }
         }
 
@@ -312,7 +370,7 @@ namespace ABP_VSS_Service.NamePipe
         #region ServiceCode
 
 
-        private static void VSS_Copy(PipeMessage pipeMsgJson)
+        private static async Task VSS_Copy(PipeMessage pipeMsgJson)
         {
             var message = JsonConvert.DeserializeObject<VssCopyInfo>(pipeMsgJson.DataJson);
 
@@ -322,8 +380,8 @@ namespace ABP_VSS_Service.NamePipe
 
             if (File.Exists(sourcePath))
             {
-                CpLockedFile(sourcePath, destinationPath, sType);
-                Log($"[VSS_Copy] Successfully copied");
+                if (await CpLockedFile(sourcePath, destinationPath, sType))
+                    Log($"[VSS_Copy] Successfully copied");
                 return;
             }
         }
@@ -341,12 +399,13 @@ namespace ABP_VSS_Service.NamePipe
             }
         }
 
-        private static async void CpLockedFile(string sourcePath, string destinationPath, StreamType sType)
+        private static async Task<bool> CpLockedFile(string sourcePath, string destinationPath, StreamType sType)
         {
+            bool copied = false;
+            string shadowID = null;
             try
             {
                 string shadowCopyPath = null;
-                string shadowID = null;
                 string driveLetter = Path.GetPathRoot(sourcePath);
 
                 string volume = driveLetter.TrimEnd('\\');
@@ -355,10 +414,10 @@ namespace ABP_VSS_Service.NamePipe
                 {
                     Log("Failed to create shadow copy.");
                     Log($"Exit [CpLockedFile]");
-                    return;
+                    return false;
                 }
 
-                Process process = new Process
+                using Process process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -417,7 +476,7 @@ namespace ABP_VSS_Service.NamePipe
                     }
 
 
-                    await StreamVssToClientAsync(_serverStream, sourceFile);
+                    copied = await StreamVssToClientAsync(_serverStream, sourceFile);
 
                     Log("Deleting shadow copy.");
                     DeleteShadowCopy(shadowID);
@@ -426,20 +485,23 @@ namespace ABP_VSS_Service.NamePipe
                 else
                 {
                     Log("Failed to create shadow copy.");
+                    if (shadowID != null) DeleteShadowCopy(shadowID);
                 }
 
             }
             catch (Exception ex)
             {
                 Log("[CpLockedFile] Exception: " + ex.Message);
+                if (shadowID != null) DeleteShadowCopy(shadowID);
             }
 
             Log($"Exit [CpLockedFile]");
+            return copied;
         }
 
         private static string GetShadowCopyPath(string ID)
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -477,7 +539,7 @@ namespace ABP_VSS_Service.NamePipe
         {
             try
             {
-                Process process = new Process
+                using Process process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -507,7 +569,7 @@ namespace ABP_VSS_Service.NamePipe
         }
 
         // 高效能 VSS 零磁碟讀寫傳輸 (Zero-Disk-Write)
-        public static async Task StreamVssToClientAsync(NamedPipeServerStream namedPipeServerStream, string vssDevicePath)
+        public static async Task<bool> StreamVssToClientAsync(NamedPipeServerStream namedPipeServerStream, string vssDevicePath)
         {
             using (namedPipeServerStream)
             {
@@ -547,6 +609,7 @@ namespace ABP_VSS_Service.NamePipe
                         TimeSpan duration = DateTime.Now - startTime;
                         Console.WriteLine($"[VSS 傳輸] 傳輸成功！檔案大小: {vssStream.Length} bytes, 耗時: {duration.TotalSeconds:F2} 秒。");
                         Log($"[VSS 傳輸] 傳輸成功！檔案大小: {vssStream.Length} bytes, 耗時: {duration.TotalSeconds:F2} 秒。");
+                        return true;
                     }
                 }
                 catch (Exception ex)
@@ -565,6 +628,7 @@ namespace ABP_VSS_Service.NamePipe
                     Log($"[StreamVssToClientAsync] 傳輸完成中斷連線。");
                 }
             }
+            return false;
         }
         #endregion
     }
