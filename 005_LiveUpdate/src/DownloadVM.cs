@@ -89,6 +89,11 @@ namespace LiveUpdate
             _dlPatch.DownloadFileCompleted += DownloadPatchCompleted;
             _dlPatch.DownloadProgressChanged += DownloadPatchProgressChanged;
             var url = new Uri(NewestLink);
+            if (url.Scheme != Uri.UriSchemeHttps)     // the patch is run: take it over HTTPS only
+            {
+                Event_Download_Patch_Completed.Invoke(this, new DownloadEventArgs { Result = DownloadVMResult.Fail });
+                return;
+            }
             _dlPatch.DownloadFileAsync(url, patchFileName);
         }
 
@@ -131,7 +136,7 @@ namespace LiveUpdate
 
                     char[] chData = new char[1024];
                     downloadSize = streamReader.Read(chData, 0, 1024);
-                    _appUpdateJson += new string(chData);
+                    _appUpdateJson += new string(chData, 0, (int)downloadSize);
                     Progress += downloadSize / response.ContentLength * 100;
                 }
                 while (downloadSize > 0);
@@ -209,10 +214,9 @@ namespace LiveUpdate
                 }
                 args.Result = DownloadVMResult.Success;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 args.Result = DownloadVMResult.Fail;
-                throw ex;
             }
 
             Event_Download_Info_Completed.Invoke(sender, args);
@@ -251,9 +255,9 @@ namespace LiveUpdate
             {
                 var serverPath = (string)updateServer_SubKey.GetValue("RD_LiveUpdate_Server");
                 if(serverPath != null)
-                    updateInfoPath = String.Format("http://{0}/{1}", serverPath, "update_app_win.json");
+                    updateInfoPath = String.Format("https://{0}/{1}", serverPath, "update_app_win.json");
                 else
-                    updateInfoPath = "http://update.daltania.com/update_app_win.json";
+                    updateInfoPath = "https://update.daltania.com/update_app_win.json";
             }
             updateServer_SubKey.Close();
 
