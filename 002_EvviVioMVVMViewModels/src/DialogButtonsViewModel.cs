@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows.Controls;
 using System.Windows;
 using System.Globalization;
@@ -188,6 +189,7 @@ namespace EvviVio.MVVM.ViewModels
         public DialogButtonsViewModel(StackPanel buttonPanel,ButtonOptions options)
         {
             this.Build_Button_List(buttonPanel,options);
+            ButtonCollection = new ObservableCollection<Button>(buttonPanel.Children.OfType<Button>());
         }
         public DialogButtonsViewModel(ButtonOptions options)
         {

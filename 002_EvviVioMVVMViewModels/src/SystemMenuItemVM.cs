@@ -13,12 +13,13 @@ namespace EvviVio.MVVM.ViewModels
             if(Event_MenuItem_Click!=null)
             {
                 ClickEventArgs e = new ClickEventArgs(this.ID);
-                Event_MenuItem_Click(null, e);
+                Event_MenuItem_Click(this, e);
             }
         }
         public class ClickEventArgs : EventArgs
         {
             private int id;
+            public int ID { get { return id; } }
 
             public ClickEventArgs(int itemID)
             {
