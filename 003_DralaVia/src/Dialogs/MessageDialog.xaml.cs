@@ -172,7 +172,8 @@ namespace DralaVia.Dialogs
                     dlg.Txt_Msg.Text = "";
                     dlg.Txt_Msg.Inlines.Add(strNotifications[0]);
                     dlg.Txt_Msg.Inlines.Add(hk);
-                    dlg.Txt_Msg.Inlines.Add(strNotifications[2]);
+                    if (strNotifications.Length > 2)
+                        dlg.Txt_Msg.Inlines.Add(strNotifications[2]);
                 }
                 else
                 {

@@ -29,8 +29,8 @@ namespace DralaVia.ToastWindow
         {
             InitializeComponent();
             NotificationsControl.DataContext = this.Notifications;
-            // Example: a work-area bottom of 1040 and a height of 300 give Top 889.
-            this.Top = SystemParameters.WorkArea.Bottom - this.Height/2 - 1;
+            // Example: a work-area bottom of 1040 and a height of 300 give Top 739.
+            this.Top = SystemParameters.WorkArea.Bottom - this.Height - 1;
             this.Left = SystemParameters.WorkArea.Right - this.Width;
         }
 
