@@ -40,6 +40,16 @@ namespace IxleTec
         }
 
         /// <summary>
+        /// Stops listening on the local port and closes its sessions.
+        /// </summary>
+        public void Close()
+        {
+            ss.Close();
+            foreach (RTC_Session session in dictSessions.Values)
+                session.SetLocalClosed();
+        }
+
+        /// <summary>
         /// With bTask true, the offer is built in the background, and the socket starts before
         /// bRelayMode is known.
         /// </summary>

@@ -102,11 +102,11 @@ namespace IxleTec
         /// all stop.
         /// </summary>
         private static int g_iReconnectFlag = -1;   // -1 Init/ -2 stopConn
+        private static bool g_bCmdLoop = false;
         /// <summary>
-        /// A plain Queue shared by the input task (enqueue) and the queue task (dequeue) with no
-        /// lock.
+        /// Shared by the input task (enqueue) and the queue task (dequeue).
         /// </summary>
-        private static Queue<CommDef.CmdMsg> g_cmdQueue = new Queue<CommDef.CmdMsg>();
+        private static ConcurrentQueue<CommDef.CmdMsg> g_cmdQueue = new ConcurrentQueue<CommDef.CmdMsg>();
 
         private static List<Daltania_RTC_Client> list_rtcClient = new List<Daltania_RTC_Client>();
 
@@ -173,15 +173,14 @@ namespace IxleTec
 
         /// <summary>
         /// Message is "&lt;local port&gt; , &lt;remote port&gt;". A local port that is not a number
-        /// from 0 to 65535 throws here, before the try, so no error status is sent for it.
+        /// from 0 to 65535 is reported as a port mapping error.
         /// </summary>
         private static void AddMapPort(string msg)
         {
-            UInt16 _Local = Convert.ToUInt16(SplitMessage(msg, 0));
-            string _Remote = SplitMessage(msg, 1);
-
             try
             {
+                UInt16 _Local = Convert.ToUInt16(SplitMessage(msg, 0));
+                string _Remote = SplitMessage(msg, 1);
                 Daltania_RTC_Client rtc_client = new Daltania_RTC_Client();
                 rtc_client.SetServerSocket(_Local, _Remote);
                 rtc_client.ConnectNAS(WebRtc);
@@ -211,8 +210,8 @@ namespace IxleTec
 
             if(idx > -1)
             {
-                // The entry only leaves the list; its listening socket and sessions are not closed
-                // here.
+                // The entry leaves the list, and its listening socket and sessions are closed.
+                list_rtcClient[idx].Close();
                 list_rtcClient.RemoveAt(idx);
 
                 string _desc = "Delete mapped port " + msg + " success!";
@@ -227,13 +226,13 @@ namespace IxleTec
         /// <summary>
         /// Splits at the first separator only, so the text after it keeps any further separators
         /// (for "4 , 8080 , 22" msg is "8080 , 22"). With no separator, or nothing after it,
-        /// cmdCode stays at its default HELLO_TEST and msg stays null. A code that is not an
-        /// integer throws.
+        /// cmdCode stays at its default HELLO_TEST and msg stays null; so it does for a null line
+        /// (end of input) and for a code that is not an integer.
         /// </summary>
         private static void ParseCommand(ref CommDef.CmdMsg cmd)
         {
             string[] strDelimiter = { CommDef.MSG_DATA_DELIMITER };
-            string strCode = cmd.strBuffer;
+            string strCode = cmd.strBuffer ?? "";
 
             int iPrev = 0;
             int iPos = strCode.IndexOf(strDelimiter[0]);
@@ -249,9 +248,9 @@ namespace IxleTec
                     splits.Add(strCode.Substring(iPrev));
                 }
 
-                if (splits.Count == 2)
+                if (splits.Count == 2 && Int32.TryParse(splits[0], out int iCode))
                 {
-                    cmd.cmdCode = (CommDef.CmdCode)Convert.ToInt32(splits[0]);
+                    cmd.cmdCode = (CommDef.CmdCode)iCode;
                     cmd.msg = splits[1];
                 }
             }
@@ -295,8 +294,8 @@ namespace IxleTec
 
         /// <summary>
         /// Reads exactly two lines in order: first the register port pair, then a line whose code
-        /// must be REGISTER_NAS_SUCCESS. An empty first line fails at once; a null second line
-        /// throws in ParseCommand.
+        /// must be REGISTER_NAS_SUCCESS. An empty first line fails at once, and so does a null
+        /// (end of input) second line.
         /// </summary>
         private static Boolean RegisterToNas()
         {
@@ -340,6 +339,9 @@ namespace IxleTec
         private static void CtrlHandler(object sender, ConsoleCancelEventArgs e)
         {
             g_iReconnectFlag = -2;
+            // Ctrl+C once the commands run: the main loop stops through StopConn; before that, the default kill
+            if (e != null && g_bCmdLoop)
+                e.Cancel = true;
             Console.WriteLine("Receive singal");
         }
 
@@ -351,9 +353,8 @@ namespace IxleTec
         {
             while (true)
             {
-                if (g_cmdQueue.Count > 0)
+                if (g_cmdQueue.TryDequeue(out CommDef.CmdMsg cmd))
                 {
-                    CommDef.CmdMsg cmd = g_cmdQueue.Dequeue();
                     ParseCommand(ref cmd);
                     CmdProcess(cmd);
                 }
@@ -370,8 +371,7 @@ namespace IxleTec
 
         /// <summary>
         /// The stop flag is only checked after ReadLine returns, so this loop can stay blocked on
-        /// input after shutdown. At end of input ReadLine returns null and the loop keeps queuing
-        /// nulls.
+        /// input after shutdown. The end of input is reported as broken input and stops the client.
         /// </summary>
         private static void CmdInputHandler()
         {
@@ -382,6 +382,8 @@ namespace IxleTec
                 {
                     CommDef.CmdMsg cmdLine = new CommDef.CmdMsg();
                     cmdLine.strBuffer = Console.ReadLine();
+                    if (null == cmdLine.strBuffer)
+                        throw new System.IO.EndOfStreamException();
                     // Lines are queued raw; parsing happens on the queue thread.
                     g_cmdQueue.Enqueue(cmdLine);
                 }
@@ -419,12 +421,15 @@ namespace IxleTec
                 {
                 };
 
+                // A signaling link that fails or closes before its candidate ends the startup wait.
                 spWebsocket.OnError += (sender, e) =>
                 {
+                    bConnectFail = true;
                 };
 
                 spWebsocket.OnClose += (sender, e) =>
                 {
+                    bConnectFail = true;
                 };
 
                 spWebsocket.OnMessage += (sender, e) =>
@@ -686,6 +691,7 @@ namespace IxleTec
             }
 
             // Handle cmd list operation
+            g_bCmdLoop = true;
             Task.Factory.StartNew(() =>
             {
                 CmdQueueHandler();

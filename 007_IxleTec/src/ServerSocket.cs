@@ -14,6 +14,7 @@ namespace IxleTec
         private Daltania_RTC_Client rtc;
         private int port;
         private TcpListener listener;
+        private volatile bool bClosed;
         public ManualResetEvent channelEvent = new ManualResetEvent(false);
         public readonly object msgLock = new object();
         private ConcurrentQueue<byte[]> msgQueue = new ConcurrentQueue<byte[]>();
@@ -79,6 +80,7 @@ namespace IxleTec
             {
                 if (listener != null)
                 {
+                    bClosed = true;
                     listener.Stop();
                 }
             }
@@ -212,6 +214,8 @@ namespace IxleTec
                     }
                     catch (Exception ex)
                     {
+                        if (bClosed)
+                            break;
                         LogMessage.WriteErrLog("Accept Tcp client ex: " + ex.Message);
                         Thread.Sleep(10);
                     }

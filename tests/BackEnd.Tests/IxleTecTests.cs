@@ -74,6 +74,21 @@ namespace BackEnd.Tests
 
         private static int Port(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
 
+        private static NasConfig FreeConfig()
+        {
+            var config = NasConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nas.json"));
+            config.http_port = FreePort(); config.printer_port = FreePort(); config.signaling_port = FreePort(); config.discovery_port = FreePort();
+            return config;
+        }
+
+        // IxleTec's log lines of a failed accept (its log is shared by every IxleTec on this machine)
+        private static int AcceptErrors()
+        {
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALTANIA", "AEasyConnectClient", "Log", "Log.txt");
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return reader.ReadToEnd().Split('\n').Count(l => l.Contains("Accept Tcp client ex"));
+        }
+
         private static void RoundTrip(int port, byte[] data)
         {
             using (var c = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 })
@@ -109,8 +124,7 @@ namespace BackEnd.Tests
         [Fact]
         public void Session_registers_tunnels_both_ways_maps_a_port_and_shuts_down()
         {
-            var config = NasConfig.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nas.json"));
-            config.http_port = FreePort(); config.printer_port = FreePort(); config.signaling_port = FreePort(); config.discovery_port = FreePort();
+            var config = FreeConfig();
             int received = 0;
             var main = EchoServer(n => Interlocked.Add(ref received, n));
             var register = EchoServer(n => { });
@@ -141,8 +155,14 @@ namespace BackEnd.Tests
                     RoundTrip(localAdded, Encoding.ASCII.GetBytes("added"));
                     p.StandardInput.WriteLine("5 , " + localAdded);
                     Assert.Equal("17 , Delete mapped port " + localAdded + " success!", Expect(p, "17 ,"));
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", localAdded));   // no longer listening
+                    int errors = AcceptErrors();
+                    Thread.Sleep(300);
+                    Assert.Equal(errors, AcceptErrors());   // and its accept loop has ended
                     p.StandardInput.WriteLine("5 , " + localAdded);
                     Assert.Equal("3 , Delete mapping port error", Expect(p, "3 ,"));
+                    p.StandardInput.WriteLine("4 , x , " + Port(added));
+                    Assert.Equal("3 , Add mapping port error", Expect(p, "3 ,"));
 
                     p.StandardInput.WriteLine("6 , bye");
                     Expect(p, "12 , Stop connection success");
@@ -154,6 +174,61 @@ namespace BackEnd.Tests
                         p.Kill();
                     p.Dispose();
                     main.Stop(); register.Stop(); added.Stop();
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void End_of_input_stops_the_client(bool bConnected)
+        {
+            var config = FreeConfig();
+            var main = EchoServer(n => { });
+            using (var nas = new StandIn(config))
+            {
+                nas.Start();
+                Process p = Start(FreePort().ToString(), "s1", Port(main).ToString(), "ws://127.0.0.1:" + config.signaling_port + "/signaling?id={0}", "0");
+                try
+                {
+                    Expect(p, "7 , Register To NAS");
+                    p.StandardInput.WriteLine("1 , " + FreePort() + " , " + Port(main));
+                    Expect(p, "8 , Bind register port success");
+                    if (bConnected)
+                    {
+                        p.StandardInput.WriteLine("2 , ok");
+                        Expect(p, "9 , Connect success!");
+                    }
+                    p.StandardInput.Close();
+                    if (bConnected)
+                        Expect(p, "4 , ");
+                    Expect(p, "12 , Stop connection success");
+                    Assert.True(p.WaitForExit(10000));
+                }
+                finally
+                {
+                    if (!p.HasExited)
+                        p.Kill();
+                    p.Dispose();
+                    main.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void Unreachable_signaling_server_is_reported()
+        {
+            using (var p = Start(FreePort().ToString(), "s1", "22", "ws://127.0.0.1:" + FreePort() + "/signaling?id={0}", "0"))
+            {
+                try
+                {
+                    Assert.Equal("2 , 0 , Web Socket connect fail", Expect(p, "2 ,"));
+                    Assert.True(p.WaitForExit(10000));
+                }
+                finally
+                {
+                    if (!p.HasExited)
+                        p.Kill();
                 }
             }
         }
