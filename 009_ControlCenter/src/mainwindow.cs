@@ -383,7 +383,7 @@ namespace ControlCenter
                 string strModelKey = String.Format("{0}XX", foundData.Model.Substring(0, 4));
 
                 string strFWVersion = _iniReader.GetSetting(strModelKey, "VERSION");
-                if (0 > nasObject.Version.CompareTo(strFWVersion))
+                if (0 > NASViewModel.Compare_Version(nasObject.Version, strFWVersion))
                 {
                     nasObject.IsUpgradable = true;
                 }

@@ -228,6 +228,15 @@ namespace BackEnd.Tests
             Assert.Null(WOLObject.Load("TESTWOL-A"));
         }
 
+        // the obsolete-version notice: firmware older than 2.3.0.DBS7, compared part by part
+        [Theory]
+        [InlineData("2.10.0.DBS1", false)]
+        [InlineData("2.2.9.DBS9", true)]
+        public void Firmware_older_than_2_3_0_is_obsolete(string version, bool obsolete)
+        {
+            Assert.Equal(obsolete, new ControlCenter.UI.ViewModel.NASViewModel(new NasInfo { Version = version }).IsObsolete);
+        }
+
         [Fact]
         public void Wake_packet_is_six_ff_then_the_mac_16_times()
         {

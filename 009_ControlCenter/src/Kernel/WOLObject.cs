@@ -76,7 +76,7 @@ namespace ControlCenter.Kernel
                 }
             }
 
-            rkWOL.Close();
+            rkWOL?.Close();
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace ControlCenter.Kernel
 
         /// <summary>
         /// Writes each property into the subkey named by HostID, and writes MACs into slots
-        /// numbered by list index; only the first eight slots are read back. RegistryKey.SetValue
+        /// numbered by list index, clearing the slots after them; only the first eight slots are read back. RegistryKey.SetValue
         /// rejects null, so every value must be set before calling this.
         /// </summary>
         public bool Save()
@@ -165,6 +165,9 @@ namespace ControlCenter.Kernel
                         string format = String.Format(WOL_REG_VALUE_MAC_ADDRESS, i);
                         rkHost.SetValue(format, MacAddressList[i]);
                     }
+                    // slots of MACs no longer in the list are cleared
+                    for (int i = MacAddressList.Count; i < WOL_REG_VALUE_MAC_ADDRESS_COUNT; i++)
+                        rkHost.DeleteValue(String.Format(WOL_REG_VALUE_MAC_ADDRESS, i), false);
 
                     rkHost.Close();
                     rkWOL.Close();
@@ -250,7 +253,7 @@ namespace ControlCenter.Kernel
                 if (AddressFamily.InterNetwork == ipAdd.AddressFamily)
                 {
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAdd, 0);
-                    UdpClient client = new UdpClient(ipEndPoint);
+                    using UdpClient client = new UdpClient(ipEndPoint);
 
                     client.Connect(Common.Define.Get_Address_Setting(WOL_REG_VALUE_WAKE_ADDRESS), WOL_WAKE_PORT);
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
@@ -258,8 +261,6 @@ namespace ControlCenter.Kernel
                     client.Send(data, 1024);   // 送出封包
                     
                     client.Close();
-
-                    client = null;
                 }
             }
         }

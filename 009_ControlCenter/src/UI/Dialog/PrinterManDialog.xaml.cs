@@ -77,7 +77,7 @@ namespace ControlCenter.UI.Dialog
                     // refresh
                     this.On_Refresh_Button_Click( null, null );
                     // select printer
-                    this.LV_Printer.SelectedIndex = LV_Printer.Items.IndexOf( this._nasVM.PrinterList.First( x => x.Name == printerName ) );
+                    this.LV_Printer.SelectedIndex = LV_Printer.Items.IndexOf( this._nasVM.PrinterList.FirstOrDefault( x => x.Name == printerName ) );
                     printer = this.LV_Printer.SelectedItem as PrinterVM;
 
                     if ( null != printer )

@@ -80,6 +80,7 @@ namespace ControlCenter.UI.Dialog
         /// </summary>
         private void GoToStatus( UpdateStatus status )
         {
+            this.statusType = status;
             switch ( status )
             {
                 case UpdateStatus.New_Firmware_Is_Valid:

@@ -55,6 +55,7 @@ namespace ControlCenter.UI.Dialog
 
         private void GoToStatus( UpdateStatus_Old status)
         {
+            statusType = status;
             switch( status) {
                 case UpdateStatus_Old.New_Firmware_Is_Valid:
                     NewVersionValid();

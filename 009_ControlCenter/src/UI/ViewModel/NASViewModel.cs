@@ -239,7 +239,23 @@ namespace ControlCenter.UI.ViewModel
 
         public bool IsObsolete
         {
-            get { return 0 > this.Version.CompareTo("2.3.0.DBS7"); }
+            get { return 0 > Compare_Version(this.Version, "2.3.0.DBS7"); }
+        }
+
+        /// <summary>
+        /// Compares firmware versions part by part, numbers as numbers ("2.10.0" is newer than "2.3.0")
+        /// and other parts as text; a null strOther counts as older.
+        /// </summary>
+        public static int Compare_Version(string strVersion, string strOther)
+        {
+            if (null == strOther) return 1;
+            string[] parts = strVersion.Split('.'), others = strOther.Split('.');
+            for (int i = 0; i < Math.Min(parts.Length, others.Length); i++)
+            {
+                int ret = (int.TryParse(parts[i], out int n) && int.TryParse(others[i], out int m)) ? n.CompareTo(m) : string.CompareOrdinal(parts[i], others[i]);
+                if (0 != ret) return ret;
+            }
+            return parts.Length.CompareTo(others.Length);
         }
 
         public bool IsWOLSet
