@@ -180,7 +180,10 @@ namespace MibeRex
                     }
                 }
                 else
+                {
+                    regkeyPath.Close();
                     return null;
+                }
             }
             else
                 return null;
@@ -197,10 +200,16 @@ namespace MibeRex
                 RegistryKey regkeyData = regkeyPath.OpenSubKey(hostID);
                 if (null != regkeyData)
                 {
-                    return Convert.ToBoolean(regkeyData.GetValue(printerName + "_Keep", -1));
+                    bool isKeep = Convert.ToBoolean(regkeyData.GetValue(printerName + "_Keep", 0));   // not kept unless saved
+                    regkeyData.Close();
+                    regkeyPath.Close();
+                    return isKeep;
                 }
                 else
+                {
+                    regkeyPath.Close();
                     return false;
+                }
             }
             else
                 return false;

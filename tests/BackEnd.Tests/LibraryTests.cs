@@ -51,6 +51,7 @@ namespace BackEnd.Tests
             using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\DALTANIA\Control Center\PrinterMan\" + HostID))
                 Assert.DoesNotContain("1-1", key.GetValueNames());
             Assert.False(PrinterMan.GetIsKeep("no-such-host", "1-1"));
+            Assert.False(PrinterMan.GetIsKeep(HostID, "9-9"));   // the host's key is there, no keep value for that printer
         }
     }
 }
