@@ -39,7 +39,7 @@ namespace BaseCGI
                         if (bytes <= 0) break;
                         if (_cancelToken.IsCancellationRequested)
                         {
-                            return;
+                            throw new OperationCanceledException(_cancelToken);   // the task ends canceled, not as a whole body
                         }
 
                         stream.Write(buffer, 0, bytes);
