@@ -37,6 +37,13 @@ namespace BackEnd.Tests
             return Process.Start(info);
         }
 
+        private static void End(Process p)
+        {
+            if (!p.HasExited)
+                p.Kill();
+            p.Dispose();
+        }
+
         // Lines up to the first that starts with the prefix; fails after 20 s.
         private static string Expect(Process p, string prefix)
         {
@@ -170,9 +177,7 @@ namespace BackEnd.Tests
                 }
                 finally
                 {
-                    if (!p.HasExited)
-                        p.Kill();
-                    p.Dispose();
+                    End(p);
                     main.Stop(); register.Stop(); added.Stop();
                 }
             }
@@ -207,9 +212,7 @@ namespace BackEnd.Tests
                 }
                 finally
                 {
-                    if (!p.HasExited)
-                        p.Kill();
-                    p.Dispose();
+                    End(p);
                     main.Stop();
                 }
             }
@@ -218,19 +221,13 @@ namespace BackEnd.Tests
         [Fact]
         public void Unreachable_signaling_server_is_reported()
         {
-            using (var p = Start(FreePort().ToString(), "s1", "22", "ws://127.0.0.1:" + FreePort() + "/signaling?id={0}", "0"))
+            Process p = Start(FreePort().ToString(), "s1", "22", "ws://127.0.0.1:" + FreePort() + "/signaling?id={0}", "0");
+            try
             {
-                try
-                {
-                    Assert.Equal("2 , 0 , Web Socket connect fail", Expect(p, "2 ,"));
-                    Assert.True(p.WaitForExit(10000));
-                }
-                finally
-                {
-                    if (!p.HasExited)
-                        p.Kill();
-                }
+                Assert.Equal("2 , 0 , Web Socket connect fail", Expect(p, "2 ,"));
+                Assert.True(p.WaitForExit(10000));
             }
+            finally { End(p); }
         }
 
         // The NAS end played by the test: the link of the WebRtc.NET stand-in, one tunnel on channel 1.
