@@ -102,14 +102,14 @@ namespace MibeRex
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool Release_Printer(int procID)
         {
-            bool retVal1 = AttachConsole(((uint)procID)) != 0 ? true : false;                                            //この関数を呼ばなければUSBIPはコンソールを持たずにevent==nullで返ってくる。
-            Debug.WriteLine(String.Format("[PrinterMan] Attach usbip:{0} Ret:{1} ErrorCode:{2}", procID, retVal1, GetLastError()));
+            bool isAttached = AttachConsole((uint)procID) != 0;                                            //この関数を呼ばなければUSBIPはコンソールを持たずにevent==nullで返ってくる。
+            Debug.WriteLine(String.Format("[PrinterMan] Attach usbip:{0} Ret:{1} ErrorCode:{2}", procID, isAttached, GetLastError()));
             SetConsoleCtrlHandler(null, true);                            //自分がTerminateされないように。
-            bool retVal2 = GenerateConsoleCtrlEvent(0, 0) != 0 ? true : false;
-            Debug.WriteLine(String.Format("[PrinterMan] Generate Ctrl+C event. Ret:{0} ErrorCode:{1}", retVal2, GetLastError()));
+            bool isCtrlCSent = GenerateConsoleCtrlEvent(0, 0) != 0;
+            Debug.WriteLine(String.Format("[PrinterMan] Generate Ctrl+C event. Ret:{0} ErrorCode:{1}", isCtrlCSent, GetLastError()));
             Sleep(100);                                                 //事前に登録したハンドラが実行されるまで適当に待つ（動作未確認）
             SetConsoleCtrlHandler(null, false);
-            bool retVal = FreeConsole() != 0 ? true : false;
+            bool retVal = FreeConsole() != 0;
             Debug.WriteLine(String.Format("[PrinterMan] Free attached usbip console. Ret:{0} ErrorCode:{1}", retVal, GetLastError()));
             return retVal;
         }
