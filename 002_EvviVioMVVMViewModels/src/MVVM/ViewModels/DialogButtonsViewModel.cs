@@ -311,7 +311,7 @@ namespace EvviVio.MVVM.ViewModels
 
         private void ButtonExecute(ButtonResult result)
         {
-            this.Result = result; ;
+            this.Result = result;
             if(ButtonAction == null || ButtonAction(result))
             {
                 if(CloseAction != null)
