@@ -61,7 +61,7 @@ namespace BaseCGI
         {
             JsonText = strJson;
 
-            // Get jason data
+            // Get json data
             try
             {
                 JsonData = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(strJson);
@@ -168,12 +168,12 @@ namespace BaseCGI
         }
 
         // methods
-        public dynamic TryGetValue(dynamic jasonData, string key, dynamic defaultValue = null)
+        public dynamic TryGetValue(dynamic jsonData, string key, dynamic defaultValue = null)
         {
             dynamic value = null;
             try
             {
-                value = jasonData[key];
+                value = jsonData[key];
                 if (value == null)
                 {
                     value = defaultValue;

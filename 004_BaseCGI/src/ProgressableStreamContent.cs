@@ -28,11 +28,10 @@ namespace BaseCGI
             return Task.Run(() =>
             {
                 var buffer = new Byte[BUFFER_SIZE];
-                var length = _content.Length;
 
                 using (_content)
                 {
-                    double x = 0;
+                    double bytesSent = 0;
                     while (true)
                     {
                         int bytes = _content.Read(buffer, 0, buffer.Length);
@@ -43,8 +42,8 @@ namespace BaseCGI
                         }
 
                         stream.Write(buffer, 0, bytes);
-                        x = x + bytes;
-                        OnProgress?.Invoke(x / (double)_content.Length * 100);
+                        bytesSent = bytesSent + bytes;
+                        OnProgress?.Invoke(bytesSent / _content.Length * 100);
                     }
                 }
 

@@ -29,9 +29,9 @@ namespace BaseCGI
 
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            WebRequest w = base.GetWebRequest(uri);
-            w.Timeout = 120 * 1000;
-            return w;
+            WebRequest request = base.GetWebRequest(uri);
+            request.Timeout = 120 * 1000;
+            return request;
         }
     }
 }
