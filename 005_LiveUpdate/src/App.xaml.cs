@@ -27,9 +27,9 @@ namespace LiveUpdate
             // parse arguments
             for (int i = 0; i < e.Args.Count(); ++i)
             {
-                if (e.Args[i].ToString() == "-name")
+                if (e.Args[i] == "-name")
                 {
-                    argName = e.Args[++i].ToString();
+                    argName = e.Args[++i];
                     mutexName = $"{argName}_LiveUpdate_{{063BF263-D93E-45DF-B890-6C495201BB90}}";
 
                     switch (argName)
@@ -47,14 +47,14 @@ namespace LiveUpdate
                             argDisplayName = argName;  break;
                     }
                 }
-                else if (e.Args[i].ToString() == "-ver")
-                    argVer = e.Args[++i].ToString();
-                else if (e.Args[i].ToString() == "-active")
+                else if (e.Args[i] == "-ver")
+                    argVer = e.Args[++i];
+                else if (e.Args[i] == "-active")
                     bActive = true;
-                else if (e.Args[i].ToString() == "-lang")
-                    argLang = e.Args[++i].ToString();
-                else if (e.Args[i].ToString() == "-classname")
-                    argClassName = e.Args[++i].ToString();
+                else if (e.Args[i] == "-lang")
+                    argLang = e.Args[++i];
+                else if (e.Args[i] == "-classname")
+                    argClassName = e.Args[++i];
             }
 
             if((argName == null) || (argVer == null))

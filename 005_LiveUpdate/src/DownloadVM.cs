@@ -267,19 +267,19 @@ namespace LiveUpdate
         #endregion
         #region Private Method Utility
 
-        private dynamic TryGetValue(dynamic jasonData, string key, dynamic? defaultValue = null)
+        private dynamic TryGetValue(dynamic jsonData, string key, dynamic? defaultValue = null)
         {
-            dynamic? t = null;
+            dynamic? value = null;
             try
             {
-                t = jasonData[key];
-                if (t == null) t = defaultValue;                
+                value = jsonData[key];
+                if (value == null) value = defaultValue;                
             }
             catch(Exception)
             {
                 return defaultValue;
             }
-            return t;
+            return value;
         }
 
         #endregion

@@ -19,8 +19,7 @@ namespace LiveUpdate
             ViewModelButtons.Set_Button_Title(ButtonOptions.OK, "str_download_now");
             ViewModelButtons.Set_Button_Title(ButtonOptions.Cancel, "str_later");
 
-            string Descript = string.Format(LanguageControl.Get_String("str_new_update_desc"), Name, Ver);
-            TXT_Desc.Text = Descript;
+            TXT_Desc.Text = string.Format(LanguageControl.Get_String("str_new_update_desc"), Name, Ver);
             TXTBox_Note.Text = Note;
         }
     }
