@@ -10,27 +10,27 @@ public class HttpPostRequest
 
     public static StringBuilder ValidatePostData(string postData)
     {
-        int num2,intVal;
-        char[] @checkIndex;
+        int start,separatorIndex;
+        char[] separators;
         StringBuilder builder = new StringBuilder("");
 
-        @checkIndex = new char[3];
-        @checkIndex[0] = '?';
-        @checkIndex[1] = '=';
-        @checkIndex[2] = '&';
-        num2 = 0;
-        int num = postData.Length;
-        while (num2 < num)
+        separators = new char[3];
+        separators[0] = '?';
+        separators[1] = '=';
+        separators[2] = '&';
+        start = 0;
+        int length = postData.Length;
+        while (start < length)
         {
-            intVal = postData.IndexOfAny(@checkIndex, num2);
-            if (intVal == -1)
+            separatorIndex = postData.IndexOfAny(separators, start);
+            if (separatorIndex == -1)
             {
-                builder.Append(HttpUtility.UrlDecode(postData.Substring(num2, num - num2)));
+                builder.Append(HttpUtility.UrlDecode(postData.Substring(start, length - start)));
                 break;
             }
-            builder.Append(HttpUtility.UrlDecode(postData.Substring(num2, intVal - num2)));
-            builder.Append(postData.Substring(intVal, 1));
-            num2 = intVal + 1;
+            builder.Append(HttpUtility.UrlDecode(postData.Substring(start, separatorIndex - start)));
+            builder.Append(postData.Substring(separatorIndex, 1));
+            start = separatorIndex + 1;
         }
         return builder;
     }

@@ -9,8 +9,7 @@ namespace msclr.interop
     {
         public unsafe BstrWrapper(char** _to_object, string from)
         {
-            IntPtr pInput = Marshal.StringToBSTR(from);
-            _ip = pInput;
+            _ip = Marshal.StringToBSTR(from);
             *_to_object = (char*)_ip.ToPointer();
         }
 
@@ -23,9 +22,9 @@ namespace msclr.interop
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 cleanup();
             }
