@@ -125,17 +125,17 @@ namespace IxleTec
         {
             IntPtr un_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(8 + plSize);
 
-            Byte[] ii = BitConverter.GetBytes(sid);
-            Byte[] jj = BitConverter.GetBytes(plSize);
-            Byte[] kk = BitConverter.GetBytes(rbSize);
+            Byte[] sidBytes = BitConverter.GetBytes(sid);
+            Byte[] sizeBytes = BitConverter.GetBytes(plSize);
+            Byte[] windowBytes = BitConverter.GetBytes(rbSize);
 
-            Array.Reverse(ii);
-            Array.Reverse(jj);
-            Array.Reverse(kk);
+            Array.Reverse(sidBytes);
+            Array.Reverse(sizeBytes);
+            Array.Reverse(windowBytes);
 
-            System.Runtime.InteropServices.Marshal.Copy(ii, 0, un_ptr, 2);
-            System.Runtime.InteropServices.Marshal.Copy(jj, 0, un_ptr + 2, 2);
-            System.Runtime.InteropServices.Marshal.Copy(kk, 0, un_ptr + 4, 4);
+            System.Runtime.InteropServices.Marshal.Copy(sidBytes, 0, un_ptr, 2);
+            System.Runtime.InteropServices.Marshal.Copy(sizeBytes, 0, un_ptr + 2, 2);
+            System.Runtime.InteropServices.Marshal.Copy(windowBytes, 0, un_ptr + 4, 4);
             
             if (plSize > 0)
             {
