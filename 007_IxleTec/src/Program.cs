@@ -435,17 +435,17 @@ namespace IxleTec
                 spWebsocket.OnMessage += (sender, e) =>
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    pcSDP desd = js.Deserialize<pcSDP>(e.Data);
+                    pcSDP recvSDP = js.Deserialize<pcSDP>(e.Data);
                     // The first candidate from the signaling server marks the link as usable. Any
                     // message type other than answer or candidate marks the connect as failed.
-                    if(desd.type == "answer")
+                    if(recvSDP.type == "answer")
                     {
-                        WebRtc.OnOfferReply(desd.type, desd.description);
+                        WebRtc.OnOfferReply(recvSDP.type, recvSDP.description);
                     }
-                    else if(desd.type == "candidate")
+                    else if(recvSDP.type == "candidate")
                     {
-                        Candidate dese = js.Deserialize<Candidate>(e.Data);
-                        WebRtc.AddIceCandidate(dese.mid, (int)0, dese.candidate);
+                        Candidate recvCandidate = js.Deserialize<Candidate>(e.Data);
+                        WebRtc.AddIceCandidate(recvCandidate.mid, 0, recvCandidate.candidate);
                         bWS_Opened = true;
                     }
                     else
