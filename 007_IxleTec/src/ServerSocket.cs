@@ -49,7 +49,7 @@ namespace IxleTec
             };
             Task.Factory.StartNew(delegate
             {
-                ConcurrentQueue<byte[]> fs = new ConcurrentQueue<byte[]>();
+                ConcurrentQueue<byte[]> pending = new ConcurrentQueue<byte[]>();
                 do
                 {
                     Thread.Sleep(1);
@@ -60,14 +60,14 @@ namespace IxleTec
                     {
                         if (msgQueue.Count > 0)
                         {
-                            fs = msgQueue;
-                            msgQueue = fs;
+                            pending = msgQueue;
+                            msgQueue = pending;
                             channelEvent.Reset();
                         }
                     }
-                    while (fs.TryDequeue(out var result))
+                    while (pending.TryDequeue(out var data))
                     {
-                        ParseTunnelData(result);
+                        ParseTunnelData(data);
                     }
                 }
                 while (true);
@@ -129,7 +129,6 @@ namespace IxleTec
                         }
                         Task.Factory.StartNew(delegate
                         {
-                            Class_LogMessage logMessage = LogMessage;
                             Stream stream = newSession.frontEndStream;
                             byte[] buffer = new byte[65535];
                             while (newSession.sendBuffSize != -1 && newSession.recvBuffSize != -1)
@@ -203,7 +202,7 @@ namespace IxleTec
                                 }
                                 catch (Exception ex)
                                 {
-                                    logMessage.WriteErrLog("client stream read ex: " + ex.Message);
+                                    LogMessage.WriteErrLog("client stream read ex: " + ex.Message);
                                     // After a read error the session is marked closed locally, and
                                     // the loop condition decides whether reading stops.
                                     newSession.SetLocalClosed();
