@@ -92,7 +92,7 @@ namespace DralaVia.ToastWindow
             if (this.Notifications.Count < 1)
             {
                 if (false == notification.HasCmdExecuted)
-                    notification.CmdClose.Execute("CmdKey_Toast_Close");
+                    notification.CmdClose.Execute(NotificationVM.CmdKey_Toast_Close);
                 Hide();
                 this.Close();
                 // A closed WPF window cannot be shown again, so the reference is dropped and
