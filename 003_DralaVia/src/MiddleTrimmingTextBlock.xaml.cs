@@ -81,7 +81,7 @@ namespace DralaVia {
 
 		private int FindPosition(string str) {
 			var left = 0;
-			var rigth = str.Length - 1;
+			var right = str.Length - 1;
 			var sumWidth = ActualWidth <= 0 ? Width : ActualWidth;
 			var trimMark = GetFormattedTextObj(TrimMark);
 			// Each end may fill half of the width left after the mark, and the cast truncates
@@ -89,14 +89,14 @@ namespace DralaVia {
 			var half = (int)(sumWidth - trimMark.Width) / 2;
 			// Narrows to the first prefix length whose width exceeds half. Returning left - 1
 			// gives the longest prefix that fit, or 0 if none did.
-			while (left <= rigth) {
-				var mid = (left + rigth) / 2;
+			while (left <= right) {
+				var mid = (left + right) / 2;
 				var sub = str.Substring(0, mid);
 				var textWidth = GetFormattedTextObj(sub);
 				if (textWidth.Width <= half) {
 					left = mid + 1;
 				} else {
-					rigth = mid - 1;
+					right = mid - 1;
 				}
 			}
 
