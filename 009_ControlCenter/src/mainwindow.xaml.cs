@@ -468,20 +468,20 @@ namespace ControlCenter
         {
             switch (cmdKey)
             {
-                case "CmdKey_Map_Net_Drive":
+                case NASViewModel.CmdKey_Map_Net_Drive:
                     DralaVia.Wizards.Wizard.Show(this, new ControlCenter.Wizard.NetDrive.Page_NetDrive_Login(vm.HostSite, vm.ServerName, vm.Address), true);
                     break;
-                case "CmdKey_Create_Web_Folder":
+                case NASViewModel.CmdKey_Create_Web_Folder:
                     DralaVia.Wizards.Wizard.Show(this, new ControlCenter.Wizard.WebFolder.Page_WebFolder_Site(vm.Address), false);
                     break;
-                case "CmdKey_Update_Firmware":
-                case "CmdKey_Open_PhotoGallery":
-                case "CmdKey_Open_NVR":
-                case "CmdKey_Find_NAS":
-                case "CmdKey_Night_Mode":
-                case "CmdKey_Power_Shutdown":
-                case "CmdKey_Power_Sleep":
-                case "CmdKey_Power_Reboot":
+                case NASViewModel.CmdKey_Update_Firmware:
+                case NASViewModel.CmdKey_Open_PhotoGallery:
+                case NASViewModel.CmdKey_Open_NVR:
+                case NASViewModel.CmdKey_Find_NAS:
+                case NASViewModel.CmdKey_Night_Mode:
+                case NASViewModel.CmdKey_Power_Shutdown:
+                case NASViewModel.CmdKey_Power_Sleep:
+                case NASViewModel.CmdKey_Power_Reboot:
                     {
                         Cgi.CgiCtrl cgi = new Cgi.CgiCtrl();
                         LoginDialog loginDlg = new LoginDialog(vm.HostSite, ref cgi);
@@ -489,59 +489,59 @@ namespace ControlCenter
                         cgi.ErrHandler = On_CGI_Error;
                         if (ButtonResult.OK == loginDlg.ShowBaseDialog())
                         {
-                            if ("CmdKey_Update_Firmware" == cmdKey)
+                            if (NASViewModel.CmdKey_Update_Firmware == cmdKey)
                             {
                                 On_Update_Firmware(vm, cgi);
                             }
-                            else if ("CmdKey_Open_PhotoGallery" == cmdKey)
+                            else if (NASViewModel.CmdKey_Open_PhotoGallery == cmdKey)
                             {
                                 On_Open_Photo_Gallery(vm, cgi);
                             }
-                            else if("CmdKey_Open_NVR" == cmdKey)
+                            else if(NASViewModel.CmdKey_Open_NVR == cmdKey)
                             {
                                 On_Open_NVR(vm, cgi);
                             }
-                            else if ("CmdKey_Find_NAS" == cmdKey)
+                            else if (NASViewModel.CmdKey_Find_NAS == cmdKey)
                             {
                                 On_Find_NAS(vm, cgi);
                             }
-                            else if ("CmdKey_Night_Mode" == cmdKey)
+                            else if (NASViewModel.CmdKey_Night_Mode == cmdKey)
                             {
                                 On_Night_Mode(vm, cgi);
                             }
-                            else if ("CmdKey_Power_Shutdown" == cmdKey)
+                            else if (NASViewModel.CmdKey_Power_Shutdown == cmdKey)
                             {
                                 On_Power_Shutdown(vm, cgi);
                             }
-                            else if ("CmdKey_Power_Sleep" == cmdKey)
+                            else if (NASViewModel.CmdKey_Power_Sleep == cmdKey)
                             {
                                 On_Power_Sleep(vm, cgi);
                             }
-                            else if ("CmdKey_Power_Reboot" == cmdKey)
+                            else if (NASViewModel.CmdKey_Power_Reboot == cmdKey)
                             {
                                 On_Power_Reboot(vm, cgi);
                             }
                         }
-                        if ("CmdKey_Open_NVR" != cmdKey && "CmdKey_Open_PhotoGallery" != cmdKey &&
-                            "CmdKey_Power_Shutdown" != cmdKey && "CmdKey_Power_Sleep" != cmdKey && "CmdKey_Power_Reboot" != cmdKey)
+                        if (NASViewModel.CmdKey_Open_NVR != cmdKey && NASViewModel.CmdKey_Open_PhotoGallery != cmdKey &&
+                            NASViewModel.CmdKey_Power_Shutdown != cmdKey && NASViewModel.CmdKey_Power_Sleep != cmdKey && NASViewModel.CmdKey_Power_Reboot != cmdKey)
                         {
                             cgi.Logout();
                         }
                     }
                     break;
-                case "CmdKey_WOL_Set":
+                case NASViewModel.CmdKey_WOL_Set:
                     On_WOL_Save(vm);
                     break;
-                case "CmdKey_WOL_Wake":
+                case NASViewModel.CmdKey_WOL_Wake:
                     On_WOL_Wakeup(vm);
                     break;
-                case "CmdKey_WOL_Remove":
+                case NASViewModel.CmdKey_WOL_Remove:
                     On_WOL_Remove(vm);
                     break;
-                case "CmdKey_Version_Obsolete":
+                case NASViewModel.CmdKey_Version_Obsolete:
                     On_Version_Obsolete(vm);
                     break;
-                case "CmdKey_Open_PrinterMan":
+                case NASViewModel.CmdKey_Open_PrinterMan:
                     On_Open_PrinterMan(vm);
                     break;
             }
