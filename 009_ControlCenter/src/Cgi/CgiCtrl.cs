@@ -65,7 +65,7 @@ namespace ControlCenter.Cgi
 
             if (returnResult.ErrorCode == CGIErrorCode.SUCCESS)
             {
-                ledMode = (returnResult.JsonData["led_mode"] == "night") ? true : false;
+                ledMode = returnResult.JsonData["led_mode"] == "night";
             }
 
             return (long)returnResult.ErrorCode;
@@ -266,12 +266,12 @@ namespace ControlCenter.Cgi
 
             //REACHABLE, UNREACHABLE, BLOCKED
 
-            if (-1 == (long)returnResult.ErrorCode)
+            if (CGIErrorCode.NETWORK_ERROR == returnResult.ErrorCode)
             {
                 ///++ force undefined return value to unreachable
                 return (long)returnResult.ErrorCode;
             }
-            else if ((long)CGIErrorCode.AUTHENTICATION_FAIL == (long)returnResult.ErrorCode)
+            else if (CGIErrorCode.AUTHENTICATION_FAIL == returnResult.ErrorCode)
             {
                 bBlocked = true;
             }
