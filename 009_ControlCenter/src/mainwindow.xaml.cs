@@ -86,10 +86,10 @@ namespace ControlCenter
             _ctrlScan.Event_Server_Found += new EventHandler<ScanEventArgs>(On_Server_Found);
             _ctrlScan.Event_Scan_Completed += new EventHandler<ScanEventArgs>(On_Server_Scan_Completed);
 
-            m_langctrl = new Utility.LanguageControl(true, "Software\\DALTANIA\\Control Center");
+            m_langctrl = new Utility.LanguageControl(true, Common.Define.REG_KEY_PATH);
             Init_Btn_language();
 
-            getRD_FW_Check = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\DALTANIA\\Control Center");
+            getRD_FW_Check = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Common.Define.REG_KEY_PATH);
             if (getRD_FW_Check != null)
             {
                 _bFWCheck = Convert.ToBoolean(Convert.ToInt32(getRD_FW_Check.GetValue("RD_FW_Check", 0)));
@@ -306,7 +306,7 @@ namespace ControlCenter
                 }
             );
 
-            Microsoft.Win32.RegistryKey getRD_FW_Check = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\DALTANIA\\Control Center");
+            Microsoft.Win32.RegistryKey getRD_FW_Check = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Common.Define.REG_KEY_PATH);
             if (getRD_FW_Check != null)
             {
                 _strRDSearchWord = (string)getRD_FW_Check.GetValue("RD_Search");
@@ -922,7 +922,7 @@ namespace ControlCenter
         {
             String strVersion = null;
 
-            Microsoft.Win32.RegistryKey getKeys = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\DALTANIA\\Control Center");
+            Microsoft.Win32.RegistryKey getKeys = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Common.Define.REG_KEY_PATH);
 
             if (null != getKeys)
             {
