@@ -284,10 +284,10 @@ namespace ControlCenter.Cgi
         {
             protected override WebRequest GetWebRequest(Uri uri)
             {
-                WebRequest w = base.GetWebRequest(uri);
+                WebRequest request = base.GetWebRequest(uri);
                 //Defanlt is 100000
-                w.Timeout = 3000;
-                return w;
+                request.Timeout = 3000;
+                return request;
             }
 
             //Initial CGI
@@ -299,13 +299,13 @@ namespace ControlCenter.Cgi
                     using (Stream data = OpenRead(strPath + "/initial/"))
                     using (StreamReader reader = new StreamReader(data))
                     {
-                        string s1;
+                        string strLine;
                         var splitstring = new string[] { "'" };
-                        while ((s1 = reader.ReadLine()) != null)
+                        while ((strLine = reader.ReadLine()) != null)
                         {
-                            if (s1.IndexOf("SID") >= 0)
+                            if (strLine.IndexOf("SID") >= 0)
                             {
-                                string[] sList = s1.Split(splitstring, StringSplitOptions.RemoveEmptyEntries);
+                                string[] sList = strLine.Split(splitstring, StringSplitOptions.RemoveEmptyEntries);
                                 if (sList.LongLength > 1)
                                 {
                                     strRet = sList.ElementAt(1);

@@ -221,12 +221,12 @@ namespace ControlCenter.Kernel
             int index;
             byte[] data = new byte[1024];
 
-            int broadcastNumber = 0;
+            int packetOffset = 0;
 
             // First 6 bytes should be 0xFF
             for (index = 0; index < 6; index++)
             {
-                data[broadcastNumber++] = 0xFF;
+                data[packetOffset++] = 0xFF;
             }
 
             // repeat MAC address 16 times
@@ -238,7 +238,7 @@ namespace ControlCenter.Kernel
                 {
                     // Reads hex pairs at offsets 0 to 10, so the string needs at least 12 hex
                     // digits; a pair that is not hex makes byte.Parse throw.
-                    data[broadcastNumber++] = byte.Parse(MAC_ADDRESS.Substring(macAdd, 2), NumberStyles.HexNumber);
+                    data[packetOffset++] = byte.Parse(MAC_ADDRESS.Substring(macAdd, 2), NumberStyles.HexNumber);
                     macAdd = macAdd + 2;
                 }
             }
